@@ -252,14 +252,14 @@ namespace Serial2OFDService
             string appsetting_value = string.Empty;
             switch (inmessage.MessageType)
             {
-                case Serial2OFDInterface.Messages.MessageData.MsgType.CONNECTION_START:
+                case Serial2OFDInterface.Messages.MessageData.MsgType.Q_ECHO:
                     return Serial2OFDInterface.Pipes.CreateAnswer_Ack();
-                case Serial2OFDInterface.Messages.MessageData.MsgType.GETCONNECTIONIPPARAM:
+                case Serial2OFDInterface.Messages.MessageData.MsgType.Q_GETCONNPARAM:
                     resultString = (string)inmessage.ObjectData;
                     appsetting_value = ConfigurationManager.AppSettings[resultString];
                     return Serial2OFDInterface.Pipes.CreateMessage_GetConnectParamResp(resultString, appsetting_value);
-                case Serial2OFDInterface.Messages.MessageData.MsgType.SETCONNECTIONIPPARAM:
-                    resultString = (string)inmessage.ObjectData;
+                case Serial2OFDInterface.Messages.MessageData.MsgType.Q_CHANGECONNPARAM:
+                    resultString = inmessage.ObjectData as string;
                     if (resultString != null)
                     {
                         String[] split_result = resultString.Split(new char[] { '|' });
@@ -270,7 +270,7 @@ namespace Serial2OFDService
                     {
                         return Serial2OFDInterface.Pipes.CreateAnswer_Nack();
                     }
-                case Serial2OFDInterface.Messages.MessageData.MsgType.GETPOSCONNECTIONINFO:
+                case Serial2OFDInterface.Messages.MessageData.MsgType.Q_GETCONNINFO:
                     {
                         ConnectionInfo printer = new ConnectionInfo                        
                         {
@@ -284,7 +284,7 @@ namespace Serial2OFDService
                             ofd.IsConnected = deviceCommunication.PortOFDIsConnected;                        
                         byte[] printerBuffer = ValueParser.Serializer(printer);
                         byte[] ofdBuffer = ValueParser.Serializer(ofd);                        
-                        return Serial2OFDInterface.Pipes.CreateMessage_GetConnectionInfoResp(printerBuffer, ofdBuffer);
+                        return Serial2OFDInterface.Pipes.CreateMessage_GetConnectionInfoResp(new object[] { printerBuffer, ofdBuffer });
                     }
                 default:
                     return null;
