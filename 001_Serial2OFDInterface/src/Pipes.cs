@@ -5,8 +5,9 @@
  * To send, a message goes through PackQuestion or PackAnswer: it is serialized with
  * DataContractSerializer, given a 4-byte little-endian length prefix, padded to a multiple of 16
  * and protected with ProtectedMemory, and the caller writes the bytes to the pipe. To receive,
- * GetQuestion or GetAnswer issues one asynchronous read, polls for up to 500 ms and unpacks the
- * bytes in reverse order. ValueParser adds small bool/int and serialization helpers.
+ * GetQuestion or GetAnswer issues one asynchronous read (or takes over the one that an earlier
+ * call left pending at its timeout), polls for up to 500 ms and unpacks the bytes in reverse order.
+ * ValueParser adds small bool/int and serialization helpers.
  */
 using System;
 using System.Collections.Concurrent;
@@ -14,6 +15,7 @@ using System.Collections.Generic;
 using System.IO;
 using System.IO.Pipes;
 using System.Linq;
+using System.Runtime.CompilerServices;
 using System.Security.Cryptography;
 using System.Security.Principal;
 using System.Text;
@@ -75,6 +77,12 @@ namespace Serial2OFDInterface
         /// constructors.
         /// </summary>
         internal static Byte[] PipeName = Encoding.ASCII.GetBytes(GlobalConst.PIPE_NAME);
+
+        /// <summary>
+        /// The read state of each stream whose read is still pending or unconsumed, so a call that
+        /// follows a timed-out one polls that read instead of leaving it to take the next message.
+        /// </summary>
+        private static readonly ConditionalWeakTable<PipeStream, object> PendingReads = new ConditionalWeakTable<PipeStream, object>();
         
         /// <summary>
         /// State for one asynchronous server-side read: the callback puts the filled AppBuffer into
@@ -201,18 +209,24 @@ namespace Serial2OFDInterface
         /// <returns></returns>
         public static MessageData GetQuestion(NamedPipeServerStream pipestream)
         {
-            // A fresh state object for each call, so each call issues exactly one read and has its
-            // own buffer and queue.
-            PipeDataQuestion pdq = new PipeDataQuestion(pipestream);
+            // A fresh state object and read, unless an earlier call timed out with its read still
+            // pending or unconsumed: then this call polls that read's buffer and queue.
+            object pending;
+            PipeDataQuestion pdq = PendingReads.TryGetValue(pipestream, out pending) ? (PipeDataQuestion)pending : new PipeDataQuestion(pipestream);
 
             try
             {
                 // A single read of up to 65536 bytes. The whole packed question must arrive in
                 // this read, because this call waits for no later bytes.
-                pipestream.BeginRead(pdq.AppBuffer, 0, pdq.AppBuffer.Length, ReadQuestionCallback, pdq);
+                if (pending == null)
+                {
+                    PendingReads.Add(pipestream, pdq);
+                    pipestream.BeginRead(pdq.AppBuffer, 0, pdq.AppBuffer.Length, ReadQuestionCallback, pdq);
+                }
             }
             catch (InvalidOperationException)
             {
+                PendingReads.Remove(pipestream);
                 return null;
             }
 
@@ -230,6 +244,7 @@ namespace Serial2OFDInterface
                         // TryDequeue removes the buffer, so one that fails to unpack is dropped.
                         // With only one read issued, the loop then just runs out the timeout.
                         pdq.DataBytes.TryDequeue(out buffer);
+                        PendingReads.Remove(pipestream);
                         Messages.MessageData MessageData = UnPackQuestion(buffer);
                         if (MessageData != null)
                         {
@@ -270,7 +285,8 @@ namespace Serial2OFDInterface
             try
             {
                 // EndRead returns 0 at end of stream, and an exception also leaves readbytes at 0.
-                // In both cases nothing is queued, and GetQuestion ends with null.
+                // In both cases nothing is queued, the read is no longer pending, and GetQuestion
+                // ends with null.
                 readbytes = pipestream.EndRead(ar);
             }
             catch (Exception)
@@ -284,20 +300,31 @@ namespace Serial2OFDInterface
                 // prefix lets UnPackQuestion cut away the unused tail.
                 pdq.DataBytes.Enqueue(pdq.AppBuffer);
             }
+            else
+            {
+                PendingReads.Remove(pipestream);
+            }
         }
 
         public static MessageData GetAnswer(NamedPipeClientStream pipestream)
         {
-            PipeDataAnswer pda = new PipeDataAnswer(pipestream);
+            object pending;
+            PipeDataAnswer pda = PendingReads.TryGetValue(pipestream, out pending) ? (PipeDataAnswer)pending : new PipeDataAnswer(pipestream);
 
             try
             {
-                // One read for the whole answer, as in GetQuestion; an InvalidOperationException
-                // from BeginRead makes the method return null.
-                pipestream.BeginRead(pda.AppBuffer, 0, pda.AppBuffer.Length, ReadAnswerCallback, pda);
+                // One read for the whole answer, as in GetQuestion, taken over from an earlier
+                // call that timed out; an InvalidOperationException from BeginRead makes the
+                // method return null.
+                if (pending == null)
+                {
+                    PendingReads.Add(pipestream, pda);
+                    pipestream.BeginRead(pda.AppBuffer, 0, pda.AppBuffer.Length, ReadAnswerCallback, pda);
+                }
             }
             catch (InvalidOperationException)
             {
+                PendingReads.Remove(pipestream);
                 return null;
             }
 
@@ -307,17 +334,23 @@ namespace Serial2OFDInterface
             {
                 while (DateTime.Now.Subtract(timestamp).TotalMilliseconds < AREAD_TIMEOUT)
                 {
-                    // Data grows while the callback appends bytes, so each pass tries to unpack
-                    // whatever has arrived so far.
+                    // The callback appends the bytes of the read under a lock, so once Data is
+                    // not empty it holds the whole read, which this call consumes.
                     if (pda.Data.Count() > 0)
                     {
+                        PendingReads.Remove(pipestream);
                         try
                         {
                             // ToArray makes a fresh copy, so the in-place Unprotect never changes
                             // Data and a failed try can be repeated later. A partial buffer whose
                             // length is not a multiple of 16 makes Unprotect throw, and the inner
                             // catch treats this as not yet complete.
-                            Messages.MessageData MessageData = UnPackAnswer(pda.Data.ToArray());
+                            Byte[] packed;
+                            lock (pda.Data)
+                            {
+                                packed = pda.Data.ToArray();
+                            }
+                            Messages.MessageData MessageData = UnPackAnswer(packed);
 
                             if (MessageData != null)
                             {
@@ -361,8 +394,8 @@ namespace Serial2OFDInterface
             int readbytes = 0;
             try
             {
-                // As on the server side, an exception leaves readbytes at 0 and nothing is
-                // appended.
+                // As on the server side, an exception leaves readbytes at 0, nothing is appended
+                // and the read is no longer pending.
                 readbytes = pipestream.EndRead(ar);
             }
             catch (Exception)
@@ -374,10 +407,17 @@ namespace Serial2OFDInterface
             {
                 // Only the bytes actually read are copied, so once the read completes, Data is as
                 // long as the packed message.
-                for (int i = 0; i < readbytes; i++)
+                lock (pda.Data)
                 {
-                    pda.Data.Add(pda.AppBuffer[i]);
+                    for (int i = 0; i < readbytes; i++)
+                    {
+                        pda.Data.Add(pda.AppBuffer[i]);
+                    }
                 }
+            }
+            else
+            {
+                PendingReads.Remove(pipestream);
             }
         }
 

@@ -181,29 +181,30 @@ namespace Serial2OFDService
                 Directory.CreateDirectory(LogFolder);
                 LogFolder += PATHLOG;
                 Directory.CreateDirectory(LogFolder);
-            }
 
-            LogFilePath = LogFolder + "\\" + FILENAME;
-            // The queue and scheduler are created only while the queue is null; Close leaves the
-            // queue and bLogInit unchanged, so a later Init does not start a new thread.
-            if (LstLogObjectSchedule == null)
-            {
-                SpinWait.SpinUntil(() => Interlocked.CompareExchange(ref usingResourceSchedule, 1, 0)== 0);
+                LogFilePath = LogFolder + "\\" + FILENAME;
+                // The queue and scheduler are created only while the queue is null, under the lock
+                // so that two first calls make one; Close leaves the queue and bLogInit unchanged,
+                // so a later Init does not start a new thread.
+                if (LstLogObjectSchedule == null)
+                {
+                    SpinWait.SpinUntil(() => Interlocked.CompareExchange(ref usingResourceSchedule, 1, 0)== 0);
 
-                LstLogObjectSchedule = new List<LogItem>();
+                    LstLogObjectSchedule = new List<LogItem>();
 
-                // Both events are cleared before the thread starts, so a signal left from an
-                // earlier stop does not end the new thread at once.
-                waitHandleThreadManageSchedulerExit.Reset();
-                waitHandleThreadManageSchedulerStopped.Reset();
-                threadManageScheduler = new Thread(ThreadManageScheduler);
-                // A background thread does not keep the process alive, so entries still queued
-                // when the process ends are not written.
-                threadManageScheduler.IsBackground = true;
-                threadManageScheduler.Priority = ThreadPriority.Lowest;
-                threadManageScheduler.Start();
+                    // Both events are cleared before the thread starts, so a signal left from an
+                    // earlier stop does not end the new thread at once.
+                    waitHandleThreadManageSchedulerExit.Reset();
+                    waitHandleThreadManageSchedulerStopped.Reset();
+                    threadManageScheduler = new Thread(ThreadManageScheduler);
+                    // A background thread does not keep the process alive, so entries still queued
+                    // when the process ends are not written.
+                    threadManageScheduler.IsBackground = true;
+                    threadManageScheduler.Priority = ThreadPriority.Lowest;
+                    threadManageScheduler.Start();
 
-                Interlocked.Exchange(ref usingResourceSchedule, 0);
+                    Interlocked.Exchange(ref usingResourceSchedule, 0);
+                }
             }
 
             bLogInit = true;
@@ -350,8 +351,8 @@ namespace Serial2OFDService
         }
 
         /// <summary>
-        /// Returns "TID:" plus the managed thread id, then Class.Method of the caller, taken from
-        /// stack frame 1; returns an empty string when logging is disabled.
+        /// Returns "TID:" plus the managed thread id in three-digit hex, then Class.Method of the
+        /// caller, taken from stack frame 1; returns an empty string when logging is disabled.
         /// </summary>
         public static string MFNAMECLASS()
         {
@@ -359,7 +360,7 @@ namespace Serial2OFDService
                 return "";
 
             // Add Thread ID to MFNAMECLASS
-            string strAux1 = string.Format("TID:{0:X3} ", Thread.CurrentThread.ManagedThreadId.ToString());
+            string strAux1 = string.Format("TID:{0:X3} ", Thread.CurrentThread.ManagedThreadId);
 
             StackTrace stackTrace = new StackTrace();
             string strAux2 = stackTrace.GetFrame(1).GetMethod().ReflectedType.Name;
@@ -407,8 +408,8 @@ namespace Serial2OFDService
                 for (int i = 0; i < bVerbosity - 1; i++)
                     strIndent += LOGINDENT;
 
-            // Example: the tag "TID:5 Port.Open" at level 2 with the message "started" gives
-            // "[TID:5 Port.Open]--started". The timestamp is stored separately and is taken at
+            // Example: the tag "TID:005 Port.Open" at level 2 with the message "started" gives
+            // "[TID:005 Port.Open]--started". The timestamp is stored separately and is taken at
             // call time.
             string strFullMessage = string.Format("[{0}]{1}", strMainClassName, strIndent + strLogTextMessage);
             DateTime currentDateTime = DateTime.Now;
@@ -597,8 +598,12 @@ namespace Serial2OFDService
         {
             foreach (LogItemBinary each in logitems)
             {
-                if (!File.Exists(each.FilePath))
-                    File.WriteAllBytes(each.FilePath, (byte[])each.Buffer);
+                try
+                {
+                    if (!File.Exists(each.FilePath))
+                        File.WriteAllBytes(each.FilePath, (byte[])each.Buffer);
+                }
+                catch (Exception) { }
             }
         }
 
@@ -610,33 +615,39 @@ namespace Serial2OFDService
             if (bLogDestination == LOG_TOFILE)
             {
                 DateTime currentDateTime = DateTime.Now;
-                if (File.Exists(LogFilePath))
+                // A failed rotation or creation is swallowed, and the batch is still appended
+                // below where the file can be opened.
+                try
                 {
-                    FileInfo info = new FileInfo(LogFilePath);
+                    if (File.Exists(LogFilePath))
+                    {
+                        FileInfo info = new FileInfo(LogFilePath);
 
-                    // If log file too big then move
-                    if (info.Length >= MAXLOGFILESIZE)
+                        // If log file too big then move
+                        if (info.Length >= MAXLOGFILESIZE)
+                        {
+                            // Purges old backups first, then renames status.log to
+                            // "[timestamp]_status.lob" so a fresh file is started below.
+                            CheckLogFilesFolder();
+                            string strFileBackup = "";
+                            strFileBackup = LogFolder + "\\" + String.Format(DATEFORMAT_FILE, currentDateTime) + "_" + FILENAME_LOB;
+                            File.Move(LogFilePath, strFileBackup);
+                        }
+                    }
+
+                    // A new file, whether the first one or one after rotation, starts with the LogInit
+                    // header.
+                    if (!File.Exists(LogFilePath))
                     {
-                        // Purges old backups first, then renames status.log to
-                        // "[timestamp]_status.lob" so a fresh file is started below.
-                        CheckLogFilesFolder();
-                        string strFileBackup = "";
-                        strFileBackup = LogFolder + "\\" + String.Format(DATEFORMAT_FILE, currentDateTime) + "_" + FILENAME_LOB;
-                        File.Move(LogFilePath, strFileBackup);
+                        // Create a file to write to. 
+                        using (StreamWriter sw = File.CreateText(LogFilePath))
+                        {
+                            string strCurrentDateTime = String.Format(DATEFORMAT_LOG, currentDateTime);
+                            LogInit(sw, strCurrentDateTime);
+                        }
                     }
                 }
-                
-                // A new file, whether the first one or one after rotation, starts with the LogInit
-                // header.
-                if (!File.Exists(LogFilePath))
-                {
-                    // Create a file to write to. 
-                    using (StreamWriter sw = File.CreateText(LogFilePath))
-                    {
-                        string strCurrentDateTime = String.Format(DATEFORMAT_LOG, currentDateTime);
-						LogInit(sw, strCurrentDateTime);
-                    }
-                }
+                catch (Exception) { }
 
                 // The whole batch is appended in one open; any failure, such as a locked file, is
                 // swallowed, and the remaining items of the batch are not written.

@@ -122,24 +122,24 @@ namespace Serial2OFDService
                 Directory.CreateDirectory(LogFolder);
                 LogFolder += PATHLOG;
                 Directory.CreateDirectory(LogFolder);
-            }
-            LogFilePath = LogFolder + "\\" + FILENAME;
+                LogFilePath = LogFolder + "\\" + FILENAME;
 
-            if (LstLogObjectSchedule == null)
-            {
-                SpinWait.SpinUntil(() => Interlocked.CompareExchange(ref usingResourceSchedule, LOCK, UNLOCK) == UNLOCK);
-                LstLogObjectSchedule = new List<LogItem>();
+                if (LstLogObjectSchedule == null)
+                {
+                    SpinWait.SpinUntil(() => Interlocked.CompareExchange(ref usingResourceSchedule, LOCK, UNLOCK) == UNLOCK);
+                    LstLogObjectSchedule = new List<LogItem>();
 
-                waitHandleThreadManageSchedulerExit.Reset();
-                waitHandleThreadManageSchedulerStopped.Reset();
+                    waitHandleThreadManageSchedulerExit.Reset();
+                    waitHandleThreadManageSchedulerStopped.Reset();
 
-                threadManageScheduler = new Thread(ThreadManageScheduler);
-                threadManageScheduler.IsBackground = true;
-                threadManageScheduler.Priority = ThreadPriority.Lowest;
-                threadManageScheduler.Start();
+                    threadManageScheduler = new Thread(ThreadManageScheduler);
+                    threadManageScheduler.IsBackground = true;
+                    threadManageScheduler.Priority = ThreadPriority.Lowest;
+                    threadManageScheduler.Start();
 
-                //Sblocco la risorsa Liste
-                Interlocked.Exchange(ref usingResourceSchedule, UNLOCK);
+                    //Sblocco la risorsa Liste
+                    Interlocked.Exchange(ref usingResourceSchedule, UNLOCK);
+                }
             }
 
             bLogInit = true;
@@ -271,7 +271,7 @@ namespace Serial2OFDService
             if (bLogDestination == LOG_DISABLE)
                 return "";
 
-            string thread = String.Format("TID:{0:X3} ", Thread.CurrentThread.ManagedThreadId.ToString());
+            string thread = String.Format("TID:{0:X3} ", Thread.CurrentThread.ManagedThreadId);
 
             StackTrace st = new StackTrace();
             string strCalledClassName = st.GetFrame(1).GetMethod().ReflectedType.Name;
@@ -493,8 +493,12 @@ namespace Serial2OFDService
         {
             foreach (LogItemBinary logitem in logitems)
             {
-                if (!File.Exists(logitem.FilePath))
-                    File.WriteAllBytes(logitem.FilePath, logitem.Buffer);
+                try
+                {
+                    if (!File.Exists(logitem.FilePath))
+                        File.WriteAllBytes(logitem.FilePath, logitem.Buffer);
+                }
+                catch (Exception) { }
             }
         }
 
@@ -511,23 +515,28 @@ namespace Serial2OFDService
             {
                 //Controllo dimensione file, se vado oltre la dimensione massima cancello i vecchi file archiviati troppo vecchi,
                 //quindi rinomino il file corrente come archivio e ne inizio uno nuovo.
-                if (File.Exists(LogFilePath) && new FileInfo(LogFilePath).Length >= MAXLOGFILESIZE)
+                //Un errore di rotazione o di creazione viene ignorato e il blocco si scrive comunque.
+                try
                 {
-                    CheckLogFilesFolder();
-
-                    String strNewFile = "";
-                    strNewFile = LogFolder + "\\" + String.Format(DATEFORMAT_FILE, dtNow) + "_" + FILENAME_LOB;
-                    File.Move(LogFilePath, strNewFile);
-                }
-
-                if (!File.Exists(LogFilePath))
-                {
-                    using (StreamWriter sw = File.CreateText(LogFilePath))
+                    if (File.Exists(LogFilePath) && new FileInfo(LogFilePath).Length >= MAXLOGFILESIZE)
                     {
-                        String strCurrentDateTime = String.Format(DATEFORMAT_LOG, dtNow);
-                        LogInit(sw, strCurrentDateTime);
+                        CheckLogFilesFolder();
+
+                        String strNewFile = "";
+                        strNewFile = LogFolder + "\\" + String.Format(DATEFORMAT_FILE, dtNow) + "_" + FILENAME_LOB;
+                        File.Move(LogFilePath, strNewFile);
+                    }
+
+                    if (!File.Exists(LogFilePath))
+                    {
+                        using (StreamWriter sw = File.CreateText(LogFilePath))
+                        {
+                            String strCurrentDateTime = String.Format(DATEFORMAT_LOG, dtNow);
+                            LogInit(sw, strCurrentDateTime);
+                        }
                     }
                 }
+                catch (Exception) { }
 
                 try
                 {

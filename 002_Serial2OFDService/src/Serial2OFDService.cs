@@ -164,6 +164,7 @@ namespace Serial2OFDService
                 }
                 catch (Exception ex)
                 {
+                    LogComm.Write(Log.MFNAMECLASS(), LogComm.VERBOSITY_ERRORS, "Error (" + ex.Message + ")");
                 }
             }
         }

@@ -59,6 +59,7 @@ namespace Serial2OFDService.Tests
 
             Assert.False(port.OpenPort(57600, 8, StopBits.One, Parity.None, "/dev/ttyUSB98", Handshake.None, false, false));
             Assert.False(port.IsOpened);
+            Assert.Empty(port.ReadData());
         }
     }
 
@@ -94,6 +95,8 @@ namespace Serial2OFDService.Tests
 
             Assert.False(port.Connect());
             Assert.False(port.Connected);
+            Assert.Empty(port.ReadData());
+            port.CloseConnection();
 
             using (OfdPeer ofd = new OfdPeer(portNumber))
             {

@@ -1,6 +1,7 @@
 using System;
 using System.IO.Ports;
 using System.Linq;
+using System.Threading;
 using Serial2OFDService.CommunicationPorts;
 using Xunit;
 using Service = Serial2OFDService.Serial2OFDService;
@@ -40,6 +41,34 @@ namespace Serial2OFDService.Tests
             string status = Private.WaitLog(Log.LogFilePath, kept);
             Assert.Contains(kept, status);
             Assert.DoesNotContain(dropped, status);
+        }
+
+        [Fact]
+        public void LogsGoOnAfterADumpOrTheLogFileCannotBeWritten()
+        {
+            string missing = "/tmp/s2o-missing-" + Guid.NewGuid(), kept = "kept " + Guid.NewGuid();
+            Log.Write("ServiceTests", 2, "start");
+            LogComm.Write("ServiceTests", 2, "start");
+            string statusPath = Log.LogFilePath;
+            Log.LogImgPath = LogComm.LogImgPath = missing;
+            try
+            {
+                Log.WriteBinary(2, new byte[] { 1 }, "dump.bin");
+                LogComm.WriteBinary(2, new byte[] { 1 }, "dump.bin");
+                Log.LogFilePath = missing + "/status.log";
+                Log.WriteFlush("ServiceTests", 1, "lost");
+                Thread.Sleep(200);
+            }
+            finally
+            {
+                Log.LogFilePath = statusPath;
+                Log.LogImgPath = LogComm.LogImgPath = null;
+            }
+            Log.Write("ServiceTests", 2, kept);
+            LogComm.Write("ServiceTests", 2, kept);
+
+            Assert.Contains(kept, Private.WaitLog(Log.LogFilePath, kept));
+            Assert.Contains(kept, Private.WaitLog(LogComm.LogFilePath, kept));
         }
 
         [Fact]

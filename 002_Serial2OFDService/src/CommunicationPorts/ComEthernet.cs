@@ -105,7 +105,12 @@ namespace Serial2OFDService.CommunicationPorts
             LogComm.Write(LogComm.MFNAMECLASS(), LogComm.VERBOSITY_FUNCTIONS, "ComEthernet.Connect Begin");
 
             bool result = false;
-            this.clientSocket = new TcpClient();
+            if (!this.Connected)
+            {
+                if (this.clientSocket != null)
+                    this.clientSocket.Close();
+                this.clientSocket = new TcpClient();
+            }
 
             if (this.clientSocket.Connected)
             {
@@ -184,8 +189,10 @@ namespace Serial2OFDService.CommunicationPorts
 
             try
             {
-                if (this.clientSocket.Connected)
+                // A closed client that never connected throws from Connected, so it is let go.
+                if (this.clientSocket != null)
                     this.clientSocket.Close();
+                this.clientSocket = null;
 
                 result = true;
 
@@ -286,7 +293,7 @@ namespace Serial2OFDService.CommunicationPorts
 
             DateTime time = DateTime.Now;
 
-            while (!Receive && (DateTime.Now.Subtract(time).TotalMilliseconds < timeout))
+            while (!Receive && this.Connected && (DateTime.Now.Subtract(time).TotalMilliseconds < timeout))
             {
                 if (this.netStream.DataAvailable)
                 {

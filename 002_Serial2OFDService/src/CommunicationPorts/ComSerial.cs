@@ -348,7 +348,7 @@ namespace Serial2OFDService.CommunicationPorts
             int startOFDCMD = -1; //Header 2A 08 41 0A
             int endOFDCMD = -1;
 
-            while (this.comPort.BytesToRead > 0)
+            while (this.comPort.IsOpen && this.comPort.BytesToRead > 0)
             {
                 byte datag = Convert.ToByte(this.comPort.ReadByte());
                 this.internalBuffer.Add(datag);
@@ -361,7 +361,7 @@ namespace Serial2OFDService.CommunicationPorts
             {
                 System.Threading.Thread.Sleep(150);
 
-                while (this.comPort.BytesToRead > 0)
+                while (this.comPort.IsOpen && this.comPort.BytesToRead > 0)
                 {
                     byte datag = Convert.ToByte(this.comPort.ReadByte());
                     this.internalBuffer.Add(datag);

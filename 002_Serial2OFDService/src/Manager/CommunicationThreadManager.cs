@@ -232,6 +232,7 @@ namespace Serial2OFDService.Manager
                                     this.PortOFD.Connect();
 
 
+                                rxData = new byte[0];
                                 try
                                 {
                                     this.PortOFD.WriteData(data);
