@@ -601,7 +601,7 @@ namespace Serial2OFDService
                 try
                 {
                     if (!File.Exists(each.FilePath))
-                        File.WriteAllBytes(each.FilePath, (byte[])each.Buffer);
+                        File.WriteAllBytes(each.FilePath, each.Buffer);
                 }
                 catch (Exception) { }
             }

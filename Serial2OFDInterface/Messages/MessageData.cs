@@ -112,7 +112,7 @@ namespace Serial2OFDInterface.Messages
                 ObjectDataBuffer[i] = info.GetValue(String.Format("MessageData_ObjectDataBuffer{0:X2}", i), typeof(Object));
             }
 
-            ObjectData = (object)info.GetValue("MessageData_ObjectData", typeof(Object));
+            ObjectData = info.GetValue("MessageData_ObjectData", typeof(Object));
             // Written as an int, but read via GetInt64 and narrowed back to int.
             IntData = (int)info.GetInt64("MessageData_IntData");
             StrData = info.GetString("MessageData_StrData");

@@ -13,7 +13,7 @@ namespace Serial2OFDService.CommunicationPorts
 
     public class SerialPortParams
     {
-        private int _baudRate = (int)38400;
+        private int _baudRate = 38400;
         private Parity _parity;
         private StopBits _stopBits = StopBits.One;
         private int _dataBits = 8;
@@ -31,7 +31,7 @@ namespace Serial2OFDService.CommunicationPorts
             switch (rs232Settings)
             {
                 case SerialDefaultSettings.Default_1:
-                    _baudRate = (int)38400;
+                    _baudRate = 38400;
                     _dataBits = 8;
                     _parity = Parity.None;
                     _stopBits = StopBits.One;
