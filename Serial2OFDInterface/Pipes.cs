@@ -632,90 +632,74 @@ namespace Serial2OFDInterface
         {
             // Every factory starts from the MessageData constructor's defaults and sets only
             // MessageType and, where needed, one payload slot.
-            MessageData v1 = new MessageData(CurrentDataVersion)
+            return new MessageData(CurrentDataVersion)
             {
                 MessageType = MessageData.MsgType.Q_ECHO
             };
-
-            return v1;
         }
 
         public static MessageData CreateMessage_GetConnectParamReq(string param)
         {
-            MessageData v1 = new MessageData(CurrentDataVersion)
+            return new MessageData(CurrentDataVersion)
             {
                 MessageType = MessageData.MsgType.Q_GETCONNPARAM,
                 ObjectData = param
             };
-
-            return v1;
         }
 
         public static MessageData CreateMessage_GetConnectParamResp(string param, string value)
         {
             // The answer carries the name and value as one "param|value" string in ObjectData.
-            MessageData v1 = new MessageData(CurrentDataVersion)
+            return new MessageData(CurrentDataVersion)
             {
                 MessageType = MessageData.MsgType.A_GETCONNPARAM,
                 ObjectData = param + GlobalConst.DATA_SEPARATOR + value
             };
-
-            return v1;
         }
 
         public static MessageData CreateMessage_ChangeConnectParam(string param, string value)
         {
-            MessageData v1 = new MessageData(CurrentDataVersion)
+            return new MessageData(CurrentDataVersion)
             {
                 MessageType = MessageData.MsgType.Q_CHANGECONNPARAM,
                 ObjectData = param + GlobalConst.DATA_SEPARATOR + value
             };
-
-            return v1;
         }
         
         public static MessageData CreateMessage_GetConnectionInfoReq()
         {
-            MessageData v1 = new MessageData(CurrentDataVersion)
+            return new MessageData(CurrentDataVersion)
             {
                 MessageType = MessageData.MsgType.Q_GETCONNINFO
             };
-
-            return v1;
         }
 
         public static MessageData CreateMessage_GetConnectionInfoResp(object[] value)
         {
             // The array travels in ObjectDataBuffer, which MessageData serializes element by
             // element.
-            MessageData v1 = new MessageData(CurrentDataVersion)
+            return new MessageData(CurrentDataVersion)
             {
                 MessageType = MessageData.MsgType.A_GETCONNINFO,
                 ObjectDataBuffer = value
             };
-
-            return v1;
         }
 
         public static MessageData CreateAnswer_Ack()
         {
             // Ack and Nack carry no payload; only MessageType tells them apart.
-            MessageData v1 = new MessageData(CurrentDataVersion)
+            return new MessageData(CurrentDataVersion)
             {
                 MessageType = MessageData.MsgType.A_ACK
             };
-
-            return v1;
         }
 
         public static MessageData CreateAnswer_Nack()
         {
-            MessageData v1 = new MessageData(CurrentDataVersion)
+            return new MessageData(CurrentDataVersion)
             {
                 MessageType = MessageData.MsgType.A_NACK
             };
-
-            return v1;
         }
     }
 
