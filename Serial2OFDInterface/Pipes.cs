@@ -245,10 +245,10 @@ namespace Serial2OFDInterface
                         // With only one read issued, the loop then just runs out the timeout.
                         pdq.DataBytes.TryDequeue(out buffer);
                         PendingReads.Remove(pipestream);
-                        Messages.MessageData MessageData = UnPackQuestion(buffer);
-                        if (MessageData != null)
+                        Messages.MessageData messageData = UnPackQuestion(buffer);
+                        if (messageData != null)
                         {
-                            return MessageData;
+                            return messageData;
                         }
                         else
                         {
@@ -350,11 +350,11 @@ namespace Serial2OFDInterface
                             {
                                 packed = pda.Data.ToArray();
                             }
-                            Messages.MessageData MessageData = UnPackAnswer(packed);
+                            Messages.MessageData messageData = UnPackAnswer(packed);
 
-                            if (MessageData != null)
+                            if (messageData != null)
                             {
-                                return MessageData;
+                                return messageData;
                             }
                             else
                             {
