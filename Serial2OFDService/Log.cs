@@ -118,7 +118,7 @@ namespace Serial2OFDService
         /// Acquired by spinning on CompareExchange from 0 to 1 and released by Exchange back to 0;
         /// it is not reentrant, so code holding it must not take it again.
         /// </summary>
-        private static int usingResourceSchedule = 0;          // resource use indicator: 0 - free, 1 - in use
+        private static int usingResourceSchedule = UNLOCK;         // resource use indicator: 0 - free, 1 - in use
         private static Thread threadManageScheduler = null;
         /// <summary>
         /// Manual-reset, so once Close sets it every WaitOne in the scheduler returns true until
@@ -188,7 +188,7 @@ namespace Serial2OFDService
                 // so a later Init does not start a new thread.
                 if (LstLogObjectSchedule == null)
                 {
-                    SpinWait.SpinUntil(() => Interlocked.CompareExchange(ref usingResourceSchedule, 1, 0)== 0);
+                    SpinWait.SpinUntil(() => Interlocked.CompareExchange(ref usingResourceSchedule, LOCK, UNLOCK) == UNLOCK);
 
                     LstLogObjectSchedule = new List<LogItem>();
 
@@ -203,7 +203,7 @@ namespace Serial2OFDService
                     threadManageScheduler.Priority = ThreadPriority.Lowest;
                     threadManageScheduler.Start();
 
-                    Interlocked.Exchange(ref usingResourceSchedule, 0);
+                    Interlocked.Exchange(ref usingResourceSchedule, UNLOCK);
                 }
             }
 
@@ -258,7 +258,7 @@ namespace Serial2OFDService
                 {
                     // Copies the items and replaces the queue while holding the lock, so writers
                     // wait only for the copy and never during file I/O.
-                    SpinWait.SpinUntil(() => Interlocked.CompareExchange(ref usingResourceSchedule, 1, 0) == 0);
+                    SpinWait.SpinUntil(() => Interlocked.CompareExchange(ref usingResourceSchedule, LOCK, UNLOCK) == UNLOCK);
 
 					// Get current log objects
 					LstLogAuxSchedule.AddRange(LstLogObjectSchedule.ToArray());
@@ -266,7 +266,7 @@ namespace Serial2OFDService
 					// Reset log objets
 					LstLogObjectSchedule = new List<LogItem>();
 
-                    Interlocked.Exchange(ref usingResourceSchedule, 0);
+                    Interlocked.Exchange(ref usingResourceSchedule, UNLOCK);
 
                     // Write log items
                     foreach (var l in LstLogAuxSchedule)
@@ -420,9 +420,9 @@ namespace Serial2OFDService
             logTextObj.Verbosity = bVerbosity;
             logTextObj.CurrentDateTime = strCurrentDateTime;
             logTextObj.LogMessage = strFullMessage;
-            SpinWait.SpinUntil(() => Interlocked.CompareExchange(ref usingResourceSchedule, 1, 0) == 0);
+            SpinWait.SpinUntil(() => Interlocked.CompareExchange(ref usingResourceSchedule, LOCK, UNLOCK) == UNLOCK);
 			LstLogObjectSchedule.Add(logTextObj);
-            Interlocked.Exchange(ref usingResourceSchedule, 0);
+            Interlocked.Exchange(ref usingResourceSchedule, UNLOCK);
             
         }
 
@@ -470,9 +470,9 @@ namespace Serial2OFDService
             // scheduler has written it.
             logBinObj.Buffer = bBufferFile;
             logBinObj.FilePath = strFilePath;
-            SpinWait.SpinUntil(() => Interlocked.CompareExchange(ref usingResourceSchedule, 1, 0) == 0);
+            SpinWait.SpinUntil(() => Interlocked.CompareExchange(ref usingResourceSchedule, LOCK, UNLOCK) == UNLOCK);
 			LstLogObjectSchedule.Add(logBinObj);
-            Interlocked.Exchange(ref usingResourceSchedule, 0);
+            Interlocked.Exchange(ref usingResourceSchedule, UNLOCK);
 
             return strFilePath;
         }
@@ -526,9 +526,9 @@ namespace Serial2OFDService
             logTextObj.Verbosity = bVerbosity;
             logTextObj.CurrentDateTime = strCurrentDateTime;
             logTextObj.LogMessage = strFullMessage;
-            SpinWait.SpinUntil(() => Interlocked.CompareExchange(ref usingResourceSchedule, 1, 0) == 0);
+            SpinWait.SpinUntil(() => Interlocked.CompareExchange(ref usingResourceSchedule, LOCK, UNLOCK) == UNLOCK);
 				LstLogObjectSchedule.Add(logTextObj);
-            Interlocked.Exchange(ref usingResourceSchedule, 0);
+            Interlocked.Exchange(ref usingResourceSchedule, UNLOCK);
 
             // print data
             string each, strTxt;
@@ -562,9 +562,9 @@ namespace Serial2OFDService
                     logTextObj.Verbosity = bVerbosity;
                     logTextObj.CurrentDateTime = strCurrentDateTime;
                     logTextObj.LogMessage = strAux1 + strFill + strAux2;
-                    SpinWait.SpinUntil(() => Interlocked.CompareExchange(ref usingResourceSchedule, 1, 0) == 0);
+                    SpinWait.SpinUntil(() => Interlocked.CompareExchange(ref usingResourceSchedule, LOCK, UNLOCK) == UNLOCK);
 						LstLogObjectSchedule.Add(logTextObj);
-                    Interlocked.Exchange(ref usingResourceSchedule, 0);
+                    Interlocked.Exchange(ref usingResourceSchedule, UNLOCK);
 
                     strAux1 = "";
                     strAux2 = "";
@@ -584,9 +584,9 @@ namespace Serial2OFDService
                 logTextObj.Verbosity = bVerbosity;
                 logTextObj.CurrentDateTime = strCurrentDateTime;
                 logTextObj.LogMessage = strAux1 + strFill + strAux2;
-                SpinWait.SpinUntil(() => Interlocked.CompareExchange(ref usingResourceSchedule, 1, 0) == 0);
+                SpinWait.SpinUntil(() => Interlocked.CompareExchange(ref usingResourceSchedule, LOCK, UNLOCK) == UNLOCK);
 				LstLogObjectSchedule.Add(logTextObj);
-                Interlocked.Exchange(ref usingResourceSchedule, 0);
+                Interlocked.Exchange(ref usingResourceSchedule, UNLOCK);
             }
         }
 

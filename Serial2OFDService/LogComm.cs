@@ -43,14 +43,14 @@ namespace Serial2OFDService
 
         public static int TIMECHECKSCHEDULER = 500; //Variabile perchè se si verificano file grossi conviene intervallare di più
 
-        public static byte VERBOSITY_OFF = 0;
-        public static byte VERBOSITY_ERRORS = 2;       // Always set: writes  all errors in detail
-        public static byte VERBOSITY_INFO = 1;         // writes all important overall program information.
-        public static byte VERBOSITY_VERBOSE = 2;      // Normal programm flow information and diagnostics.
-        public static byte VERBOSITY_DATA = 4;
-        public static byte VERBOSITY_FUNCTIONS = 3;
-        public static byte VERBOSITY_IMAGES = 5;
-        public static byte VERBOSITY_IMAGES_DEV = 6;
+        public static byte VERBOSITY_OFF = DBGLVL_OFF;
+        public static byte VERBOSITY_ERRORS = DBGLVL_DEFAULT;       // Always set: writes  all errors in detail
+        public static byte VERBOSITY_INFO = DBGLVL_MINIMUM;         // writes all important overall program information.
+        public static byte VERBOSITY_VERBOSE = DBGLVL_DEFAULT;      // Normal programm flow information and diagnostics.
+        public static byte VERBOSITY_DATA = DBGLVL_HIGH;
+        public static byte VERBOSITY_FUNCTIONS = DBGLVL_MEDIUM;
+        public static byte VERBOSITY_IMAGES = DBGLVL_HIGH_IMG;
+        public static byte VERBOSITY_IMAGES_DEV = DBGLVL_HIGH_IMG_DEV;
         public static byte VERBOSITY_MAX = VERBOSITY_IMAGES_DEV;
         public static byte VERBOSITY_DEFAULT = String.IsNullOrEmpty(System.Configuration.ConfigurationManager.AppSettings.Get("LogLevel")) ? DBGLVL_DEFAULT : byte.Parse(System.Configuration.ConfigurationManager.AppSettings["LogLevel"]);
         
@@ -314,7 +314,7 @@ namespace Serial2OFDService
             if (!bLogInit)
                 Init();
 
-            if (bVerbosity != 0)
+            if (bVerbosity != DBGLVL_OFF)
                 for (int i = 0; i < bVerbosity - 1; i++)
                     strIndent += LOGINDENT;
 
@@ -403,7 +403,7 @@ namespace Serial2OFDService
                 Init();
 
             //indentazione
-            if (bVerbosity != 0)
+            if (bVerbosity != DBGLVL_OFF)
                 for (int i = 0; i < bVerbosity - 1; i++)
                     strIndent += LOGINDENT;
 

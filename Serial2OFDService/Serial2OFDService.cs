@@ -263,7 +263,7 @@ namespace Serial2OFDService
                     resultString = inmessage.ObjectData as string;
                     if (resultString != null)
                     {
-                        String[] split_result = resultString.Split(new char[] { '|' });
+                        String[] split_result = resultString.Split(new char[] { GlobalConst.DATA_SEPARATOR });
                         ChangeConfigValue(split_result[0], split_result[1]);
                         return Serial2OFDInterface.Pipes.CreateAnswer_Ack();
                     }
