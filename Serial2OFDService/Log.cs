@@ -360,12 +360,12 @@ namespace Serial2OFDService
                 return "";
 
             // Add Thread ID to MFNAMECLASS
-            string strAux1 = string.Format("TID:{0:X3} ", Thread.CurrentThread.ManagedThreadId);
+            string thread = string.Format("TID:{0:X3} ", Thread.CurrentThread.ManagedThreadId);
 
             StackTrace stackTrace = new StackTrace();
-            string strAux2 = stackTrace.GetFrame(1).GetMethod().ReflectedType.Name;
+            string strCalledClassName = stackTrace.GetFrame(1).GetMethod().ReflectedType.Name;
 
-            return strAux1 + strAux2 + "." + stackTrace.GetFrame(1).GetMethod().Name;
+            return thread + strCalledClassName + "." + stackTrace.GetFrame(1).GetMethod().Name;
         }
 
         /// <summary>
@@ -507,8 +507,8 @@ namespace Serial2OFDService
             DateTime currentDateTime = DateTime.Now;
             string strCurrentDateTime = String.Format(DATEFORMAT_LOG, currentDateTime);
 
-            string strAux1 = "";
-            string strAux2 = "";
+            string strHEX = "";
+            string strASCII = "";
 
             string strTabAux = "";
             for (int i = 0; i < TABS; i++)
@@ -547,35 +547,35 @@ namespace Serial2OFDService
                 else
                     strTxt = ".";
 
-                // store all 'strAux1' for LOGPITCH
-                strAux1 += each + " ";
+                // store all 'strHEX' for LOGPITCH
+                strHEX += each + " ";
 
                 // create aux string for ASCII characters
-                strAux2 += strTxt;
+                strASCII += strTxt;
 
-                // if it is middle of line print 'strAux1' and 'strAux2'
-                if (strAux2.Length == LOGPITCH)
+                // if it is middle of line print 'strHEX' and 'strASCII'
+                if (strASCII.Length == LOGPITCH)
                 {
                     // After 16 bytes the row is full: 48 characters of hex, five spaces and 16
                     // characters of text.
                     logTextObj = new LogItemText();
                     logTextObj.Verbosity = bVerbosity;
                     logTextObj.CurrentDateTime = strCurrentDateTime;
-                    logTextObj.LogMessage = strAux1 + strFill + strAux2;
+                    logTextObj.LogMessage = strHEX + strFill + strASCII;
                     SpinWait.SpinUntil(() => Interlocked.CompareExchange(ref usingResourceSchedule, LOCK, UNLOCK) == UNLOCK);
 						LstLogObjectSchedule.Add(logTextObj);
                     Interlocked.Exchange(ref usingResourceSchedule, UNLOCK);
 
-                    strAux1 = "";
-                    strAux2 = "";
+                    strHEX = "";
+                    strASCII = "";
                 }
             }
 
             // last row
-            if (strAux1.Length > 0)
+            if (strHEX.Length > 0)
             {
                 // fill aux with spaces
-                for (int i = strAux2.Length; i < LOGPITCH; i++)
+                for (int i = strASCII.Length; i < LOGPITCH; i++)
                     strFill += "   ";
 
                 // Three spaces are added per missing byte so the text column lines up; for 20
@@ -583,7 +583,7 @@ namespace Serial2OFDService
                 logTextObj = new LogItemText();
                 logTextObj.Verbosity = bVerbosity;
                 logTextObj.CurrentDateTime = strCurrentDateTime;
-                logTextObj.LogMessage = strAux1 + strFill + strAux2;
+                logTextObj.LogMessage = strHEX + strFill + strASCII;
                 SpinWait.SpinUntil(() => Interlocked.CompareExchange(ref usingResourceSchedule, LOCK, UNLOCK) == UNLOCK);
 				LstLogObjectSchedule.Add(logTextObj);
                 Interlocked.Exchange(ref usingResourceSchedule, UNLOCK);
