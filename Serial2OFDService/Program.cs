@@ -9,8 +9,8 @@ namespace Serial2OFDService
         {
             if (Environment.UserInteractive)
             {
-                Serial2OFDService service1 = new Serial2OFDService();
-                service1.TestStartupAndStop(args);
+                Serial2OFDService service = new Serial2OFDService();
+                service.TestStartupAndStop(args);
             }
             else
             {

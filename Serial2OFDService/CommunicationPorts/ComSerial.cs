@@ -377,8 +377,8 @@ namespace Serial2OFDService.CommunicationPorts
             }
                         
 
-            startOFDCMD = MyExtensions.SubListIndex(this.internalBuffer, 0, new List<byte> { 0x2A, 0x08, 0x41, 0x0A } );
-            endOFDCMD = MyExtensions.SubListIndex(this.internalBuffer, startOFDCMD + 1, new List<byte> { 0x2A, 0x08, 0x41, 0x0A });
+            startOFDCMD = ListExtensions.SubListIndex(this.internalBuffer, 0, new List<byte> { 0x2A, 0x08, 0x41, 0x0A } );
+            endOFDCMD = ListExtensions.SubListIndex(this.internalBuffer, startOFDCMD + 1, new List<byte> { 0x2A, 0x08, 0x41, 0x0A });
 
             if (endOFDCMD > -1)
             {
@@ -417,7 +417,7 @@ namespace Serial2OFDService.CommunicationPorts
     }
 
 
-    public static class MyExtensions
+    public static class ListExtensions
     {
         public static int SubListIndex<T>(this IList<T> list, int start, IList<T> sublist)
         {
