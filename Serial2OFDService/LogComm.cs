@@ -161,13 +161,13 @@ namespace Serial2OFDService
                         waitHandleThreadManageSchedulerStopped.WaitOne(TIMECHECKSCHEDULER * 3);
                     }
                 }
-                catch (Exception ex) { }
+                catch (Exception) { }
 
                 try
                 {
                     threadManageScheduler = null;
                 }
-                catch (Exception ex2) { }
+                catch (Exception) { }
             }
         }
 
@@ -229,7 +229,7 @@ namespace Serial2OFDService
                     {
                         Thread.Sleep(25);
                     }
-                    catch (Exception ex2) { }
+                    catch (Exception) { }
                     
                     DateTime dtEnd = DateTime.Now;
                     TimeSpan dt = dtEnd.Subtract(dtStart);
@@ -551,7 +551,7 @@ namespace Serial2OFDService
                         }
                     }
                 }
-                catch (Exception ex4) { }
+                catch (Exception) { }
             }
             else if (bLogDestination == LOG_TOVIDEO)
             {   
@@ -564,7 +564,7 @@ namespace Serial2OFDService
                         else
                             Trace.WriteLine(logitem.CurrentDateTime + logitem.LogMessage);
                     }
-                    catch (Exception ex3) { }
+                    catch (Exception) { }
                 }
             }
         }
